@@ -163,7 +163,7 @@ public sealed class DropTelegramNotifier
         http ??= new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         try
         {
-            var url = $"https://api.telegram.org/bot{token}/getMe";
+            var url = $"{HttpDropTelegramSender.ApiBase}/bot{token}/getMe";
             using var response = await http.GetAsync(url, cancellationToken).ConfigureAwait(false);
             var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
@@ -529,3 +529,52 @@ public sealed record DropTelegramBotIdentity(
     string Id,
     string Username,
     string FirstName);
+
+public interface IDropTelegramSender
+{
+    Task SendAsync(string chat, string text, CancellationToken cancellationToken = default);
+}
+
+public sealed class HttpDropTelegramSender : IDropTelegramSender
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private readonly string _botToken;
+
+    public HttpDropTelegramSender(string botToken)
+    {
+        _botToken = botToken;
+    }
+
+    public static string ApiBase =>
+        (Environment.GetEnvironmentVariable("MILENEX_TELEGRAM_API") is { Length: > 0 } api ? api : "https://api.telegram.org").TrimEnd('/');
+
+    public static string BotUserId => DropTelegramNotifier.BotUserIdFromToken(DropTelegramNotifier.LoadBotToken());
+
+    public async Task SendAsync(string chat, string text, CancellationToken cancellationToken = default)
+    {
+        using var response = await Http.PostAsJsonAsync(
+                $"{ApiBase}/bot{_botToken}/sendMessage",
+                new TelegramMessage(chat, text),
+                cancellationToken)
+            .ConfigureAwait(false);
+        var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException(DropTelegramNotifier.FormatApiError(body));
+    }
+
+    private sealed record TelegramMessage(
+        [property: JsonPropertyName("chat_id")] string ChatId,
+        [property: JsonPropertyName("text")] string Text);
+}
+
+public sealed class DropTelegramTargets
+{
+    public string? BrokerChat { get; set; }
+    public string? DirectorChat { get; set; }
+}
+
+public sealed class DropTelegramNotifiedDocument
+{
+    public List<string> Broker { get; set; } = new();
+    public List<string> Director { get; set; } = new();
+}
