@@ -45,7 +45,7 @@ internal static class TestSupport
     }
 }
 
-internal sealed class RunningProcess : IDisposable
+public sealed class RunningProcess : IDisposable
 {
     private readonly Process _process;
     private readonly ConcurrentQueue<string> _lines = new();
