@@ -17,7 +17,7 @@ public sealed class KepSignerTests
 
     private (int exitCode, string stderr) Run(string password, params string[] args)
     {
-        var exe = Path.Combine(TestSupport.RepoRoot, "002_kepsigner", "src", "kep-signer", "bin",
+        var exe = Path.Combine(TestSupport.RepoRoot, "kepsigner", "src", "kep-signer", "bin",
             Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory))!), "net48", "kep-signer.exe");
         var psi = new ProcessStartInfo("mono", new[] { exe }.Concat(args))
         {
