@@ -424,7 +424,7 @@ public sealed class DropTelegramNotifier
         if (IsSenderBotChat(normalized, token))
             throw new InvalidOperationException(SenderBotAsRecipientMessage);
         IDropTelegramSender sender = NormalizeBotToken(botToken).Length > 0
-            ? new HttpDropTelegramSender(token!)
+            ? new HttpDropTelegramSender(token)
             : _sender;
         await sender
             .SendAsync(
